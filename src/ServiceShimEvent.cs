@@ -1,0 +1,11 @@
+internal enum ServiceShimEvent
+{
+    Started,
+    StartFailed,
+    TimedOut,
+    ChildExitedUnexpectedly,
+    JobUnavailable,
+    LoggingFailed,
+    RotationFailed,
+    CleanupFailed
+}
