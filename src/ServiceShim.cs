@@ -307,7 +307,8 @@ internal sealed class ServiceShimRuntime(ServiceShimOptions options, Action<Serv
         KillChild();
         // The child must be gone before the pipe and readers are torn down, so its last output is
         // not cut off mid-write.
-        CloseJob();        WaitForChildExit();
+        CloseJob();
+        WaitForChildExit();
         pipe?.Dispose();
         AbandonReaders();
         // Bounded so that Dispose cannot hang on a reader or monitor that never finishes. The
