@@ -24,8 +24,6 @@ internal sealed class ServiceShimRuntime(ServiceShimOptions options, Action<Serv
     private Task output = Task.CompletedTask;
     private Task error = Task.CompletedTask;
     private int stopping, forcedStop, disposed, loggingFailureReported, readersAbandoned;
-    private int? childProcessId;
-    private int? ChildProcessId { set => childProcessId = value; }
     internal Task<int> Completion { get; private set; } = Task.FromResult(0);
     internal async Task StartAsync(Action<int> requestAdditionalTime)
     {
@@ -42,7 +40,6 @@ internal sealed class ServiceShimRuntime(ServiceShimOptions options, Action<Serv
         }
         child = Process.Start(options.CreateStartInfo(cliPath ?? Path.Combine(AppContext.BaseDirectory,
             "dalnebex-Connect.exe"), childPipeName)) ?? throw new IOException("The service child could not be started.");
-        ChildProcessId = child.Id;
         try { job?.Assign(child); } catch (Exception exception) { CloseJob(); ReportJobUnavailable(exception); }
         if (options.LogPath is not null)
         {
